@@ -5,7 +5,7 @@
 # HOST_SETUP, when set, is a shell command run in that folder before the launcher starts.
 set -e
 stubs=$(cd "$(dirname "$0")" && pwd)/windows
-exe=${QUABEREN_EXE:-$stubs/../../001_QuabeRen/src/QuabeRen/bin/Debug/net48/QuabeRen.exe}
+exe=$stubs/../../001_QuabeRen/src/QuabeRen/bin/Debug/net48/QuabeRen.exe
 w=$(mktemp -d)
 x='C:\xampp'
 mkdir -p "$w/$x/apache/bin" "$w/$x/mysql/bin" "$w/$x/php" "$w/C:"
