@@ -1,11 +1,11 @@
 #!/usr/bin/env bash
-# Start of the launcher (001_QuabeRen) on a stand-in Windows host: lays out XAMPP, the web app's
+# Start of the launcher (QuabeRen) on a stand-in Windows host: lays out XAMPP, the web app's
 # folder and the browsers in a new temporary folder, runs `mono QuabeRen.exe ARGS` there with the
 # stand-ins of stubs/windows on PATH, then prints that folder and the stand-ins' log.
 # HOST_SETUP, when set, is a shell command run in that folder before the launcher starts.
 set -e
 stubs=$(cd "$(dirname "$0")" && pwd)/windows
-exe=$stubs/../../001_QuabeRen/src/QuabeRen/bin/Debug/net48/QuabeRen.exe
+exe=$stubs/../../src/QuabeRen/bin/Debug/net48/QuabeRen.exe
 w=$(mktemp -d)
 x='C:\xampp'
 mkdir -p "$w/$x/apache/bin" "$w/$x/mysql/bin" "$w/$x/php" "$w/C:"

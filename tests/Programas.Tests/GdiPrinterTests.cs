@@ -10,7 +10,7 @@ namespace Programas.Tests
     // gdiprint.exe bajo mono, sobre la cola CUPS "Recibo" de stubs/receipt-printer.sh.
     public class GdiPrinterTests
     {
-        private static readonly string Gdiprint = Path.Combine(Raiz, "002_GdiPrinter/src/backend/src/FennoRo.Api/Tools/GdiPrinter/bin/Debug/net48/gdiprint.exe");
+        private static readonly string Gdiprint = Path.Combine(Raiz, "src/FennoRo/bin/Debug/net48/gdiprint.exe");
         private static readonly string CarpetaPdf = Ejecutar("bash", null, "stubs/receipt-printer.sh").Salida.Trim();
 
         private static (int Codigo, string Salida, string Pdf) Imprimir(string texto, params string[] formato)
