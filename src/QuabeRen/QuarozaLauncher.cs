@@ -38,8 +38,8 @@ namespace QuabeRen
             {
                 try
                 {
-                    string apacheLog = Path.Combine(xamppDir, "apache", "logs", "httpd.pid");
-                    if (File.Exists(apacheLog)) File.Delete(apacheLog);
+                    string apachePid = Path.Combine(xamppDir, "apache", "logs", "httpd.pid");
+                    if (File.Exists(apachePid)) File.Delete(apachePid);
                 }
                 catch { }
             }
@@ -105,14 +105,14 @@ namespace QuabeRen
 
             // 5. Ejecutar auto-migración y parches back
             string phpExe = Path.Combine(xamppDir, "php", "php.exe");
-            string migrateUrl = Path.Combine(rootDir, "database", "migrate.php");
-            if (File.Exists(phpExe) && File.Exists(migrateUrl))
+            string migratePath = Path.Combine(rootDir, "database", "migrate.php");
+            if (File.Exists(phpExe) && File.Exists(migratePath))
             {
                 try
                 {
                     ProcessStartInfo migrateInfo = new ProcessStartInfo();
                     migrateInfo.FileName = phpExe;
-                    migrateInfo.Arguments = "\"" + migrateUrl + "\"";
+                    migrateInfo.Arguments = "\"" + migratePath + "\"";
                     migrateInfo.CreateNoWindow = true;
                     migrateInfo.UseShellExecute = false;
                     migrateInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -189,10 +189,9 @@ namespace QuabeRen
             string preferredBrowser = ObtenerNavegadorPreferido(rootDir);
             if (!string.IsNullOrEmpty(preferredBrowser) && File.Exists(preferredBrowser))
             {
-                string commandArgs = "--app=" + finalAppUrl + " " + windowArgs;
                 ProcessStartInfo browserInfo = new ProcessStartInfo();
                 browserInfo.FileName = preferredBrowser;
-                browserInfo.Arguments = commandArgs;
+                browserInfo.Arguments = "--app=" + finalAppUrl + " " + windowArgs;
                 browserInfo.UseShellExecute = true;
                 Process.Start(browserInfo);
             }
